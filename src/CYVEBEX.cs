@@ -569,7 +569,8 @@ else
                 szMutexName = String.Format("{0} {1}", "CYVEBEXCLR", nDeviceNo);
                 try
                 {
-                    g_paCamDevice[nDeviceNo].m_hDevMutex = Mutex.OpenExisting(szMutexName);
+                    // Only a probe: the handle of an earlier open stays in m_hDevMutex.
+                    Mutex.OpenExisting(szMutexName).Close();
                 }
                 catch (WaitHandleCannotBeOpenedException)
                 {

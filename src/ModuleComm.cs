@@ -4,12 +4,12 @@ using CALMELIO;
 namespace ModuleComm
 {
     /// <summary>
-    /// Return code of every USB2_ call. DCMERR_NOERROR is 0; DCMERR_SUCCESS is the same code.
+    /// Return code of every USB2_ call. DCMERR_NOERROR (0) is a call that did its work;
+    /// DCMERR_SUCCESS is USB2_reserved's answer for a parameter block it takes.
     /// </summary>
     public enum ERROR
     {
         DCMERR_NOERROR = 0,
-        DCMERR_SUCCESS = DCMERR_NOERROR,
         DCMERR_DRIVER = 1,
         DCMERR_DEVICEID = 2,
         DCMERR_DEVICEBUSY = 3,
@@ -46,7 +46,8 @@ namespace ModuleComm
         DCMERR_NULLPOINTER = 34,
         DCMERR_CANTUPFW = 35,
         DCMERR_CANTUPFW_VERSION = 36,
-        DCMERR_CANTDOWNLOADATT = 37
+        DCMERR_CANTDOWNLOADATT = 37,
+        DCMERR_SUCCESS = 38
     }
 
     /// <summary>

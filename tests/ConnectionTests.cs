@@ -1,0 +1,100 @@
+using System;
+using System.Reflection;
+using CALMELIO;
+using ModuleComm;
+using Xunit;
+
+namespace Tests
+{
+    // Runs on the stand-in with two modules (USBSTUB_MODULES=2, as `make test` sets it).
+    public class ConnectionTests
+    {
+        static long Ok = (long)ERROR.DCMERR_NOERROR;
+
+        [Fact]
+        public void FindAndListModules()
+        {
+            var driver = new CYVEBEX();
+            short[] list = new short[8];
+            ushort number = 0;
+            Assert.Equal((long)ERROR.DCMERR_NOT_INITIALIZED, driver.USB2_getModuleConnectionList(list, ref number));
+
+            Assert.Equal(Ok, driver.USB2_initialize());
+            try
+            {
+                Assert.Equal((long)ERROR.DCMERR_DEVICEBUSY, driver.USB2_initialize());
+                Assert.Equal(Ok, driver.USB2_getModuleConnectionList(list, ref number));
+                Assert.Equal(2, number);
+                Assert.Equal(new short[] { 0, 1 }, new[] { list[0], list[1] });
+            }
+            finally
+            {
+                Assert.Equal(Ok, driver.USB2_uninitialize());
+            }
+        }
+
+        [Fact]
+        public void OpenAndCloseModules()
+        {
+            var driver = new CYVEBEX();
+            Assert.Equal(Ok, driver.USB2_initialize());
+            try
+            {
+                Assert.Equal((long)ERROR.DCMERR_DEVICEID, driver.USB2_open(5));
+                Assert.Equal(Ok, driver.USB2_open(1));
+                Assert.Equal((long)ERROR.DCMERR_DEVICEID, driver.USB2_open(1));
+                Assert.Equal((long)ERROR.DCMERR_OPENFLAG, driver.USB2_uninitialize());
+                Assert.Equal(Ok, driver.USB2_close(1));
+                Assert.Equal((long)ERROR.DCMERR_DEVICEID, driver.USB2_close(1));
+            }
+            finally
+            {
+                Assert.Equal(Ok, driver.USB2_uninitialize());
+            }
+
+            // The module is free again for the next caller.
+            Assert.Equal(Ok, driver.USB2_initialize());
+            Assert.Equal(Ok, driver.USB2_open(1));
+            Assert.Equal(Ok, driver.USB2_close(1));
+            Assert.Equal(Ok, driver.USB2_uninitialize());
+        }
+
+        [Fact]
+        public void ReadModuleIdentity()
+        {
+            var driver = new CYVEBEX();
+            Assert.Equal(Ok, driver.USB2_initialize());
+            Assert.Equal(Ok, driver.USB2_open(1));
+            try
+            {
+                var info = new Usb2Struct.CModuleInformation();
+                Assert.Equal(Ok, driver.USB2_getModuleInformation(1, ref info));
+                Assert.Equal("Stand-in", info.vender.TrimEnd('\u00FF'));
+                Assert.Equal("S0000002", info.serial.TrimEnd('\u00FF'));
+                Assert.Equal("1.00", info.driver);
+                Assert.Equal("1.00", info.library);
+
+                // The version the driver parsed when it opened the module is the one reported.
+                string[] firmware = info.firmware.TrimEnd('\u00FF').Split('.');
+                long major = 0, minor = 0;
+                var devices = (Array)typeof(CYVEBEX).GetField("g_paCamDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
+                ((CamDevice)devices.GetValue(1)).GetFirmVer(ref major, ref minor);
+                Assert.Equal(long.Parse(firmware[0]), major);
+                Assert.Equal(long.Parse(firmware[1]), minor);
+
+                var spectro = new Usb2Struct.CSpectroInformation();
+                Assert.Equal(Ok, driver.USB2_getSpectroInformation(1, ref spectro));
+                Assert.Equal(Usb2Struct.D_TYPE_CMOS_1024PIXEL, spectro.unit.Substring(0, 2));
+
+                string boot = "";
+                Assert.Equal(Ok, driver.USB2_GetBootVersion(1, ref boot));
+                Assert.Equal('3', boot[4]);
+            }
+            finally
+            {
+                driver.USB2_close(1);
+                driver.USB2_uninitialize();
+            }
+        }
+    }
+}
