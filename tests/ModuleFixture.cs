@@ -1,0 +1,32 @@
+using System;
+using CALMELIO;
+using ModuleComm;
+using Xunit;
+
+namespace Tests
+{
+    // A caller's session: initialize, open module Id; close and uninitialize afterwards.
+    public abstract class ModuleFixture : IDisposable
+    {
+        protected const long Id = 0;
+        protected static readonly long Ok = (long)ERROR.DCMERR_NOERROR;
+        protected readonly CYVEBEX driver = new CYVEBEX();
+
+        protected ModuleFixture()
+        {
+            Assert.Equal(Ok, driver.USB2_initialize());
+            Assert.Equal(Ok, driver.USB2_open(Id));
+        }
+
+        public virtual void Dispose()
+        {
+            driver.USB2_close(Id);
+            driver.USB2_uninitialize();
+        }
+
+        protected static void Is(ERROR expected, long actual)
+        {
+            Assert.Equal(expected, (ERROR)actual);
+        }
+    }
+}
