@@ -156,10 +156,10 @@ namespace CALMELIO
         public static Char[] LongToAryChar(UInt64 lng)
         {
         	var val = new Char[4];
-                val[0] = (Char)(lng / 0x1000000);
-                val[1] = (Char)(lng / 0x10000);
-                val[2] = (Char)(lng / 0x100);
-                val[3] = (Char)(lng);
+                val[0] = (Char)((lng / 0x1000000) & 0xff);
+                val[1] = (Char)((lng / 0x10000) & 0xff);
+                val[2] = (Char)((lng / 0x100) & 0xff);
+                val[3] = (Char)((lng) & 0xff);
         	return val;
         }
         
@@ -169,8 +169,8 @@ namespace CALMELIO
         public static Char[] ShortToAryChar(UInt16 sht)
         {
         	var val = new Char[2];
-                val[0] = (Char)(sht / 0x100);
-                val[1] = (Char)(sht);
+                val[0] = (Char)((sht / 0x100) & 0xff);
+                val[1] = (Char)((sht) & 0xff);
         	return val;
         }
 
@@ -182,10 +182,10 @@ namespace CALMELIO
         	Char[] val = new Char[ArySize * 4];
             for (int n = 0; n < ArySize; n++)
             {
-            	val[n * 4 + 0] = (Char)(lng[n] / 0x1000000);
-            	val[n * 4 + 1] = (Char)(lng[n] / 0x10000);
-            	val[n * 4 + 2] = (Char)(lng[n] / 0x100);
-            	val[n * 4 + 3] = (Char)(lng[n] );
+            	val[n * 4 + 0] = (Char)((lng[n] / 0x1000000) & 0xff);
+            	val[n * 4 + 1] = (Char)((lng[n] / 0x10000) & 0xff);
+            	val[n * 4 + 2] = (Char)((lng[n] / 0x100) & 0xff);
+            	val[n * 4 + 3] = (Char)((lng[n]) & 0xff);
             }
         	return val;
         }
@@ -198,8 +198,8 @@ namespace CALMELIO
         	Char[] val = new Char[ArySize * 2];
             for (int n = 0; n < ArySize; n++)
             {
-            	val[n * 2 + 0] = (Char)(sht[n] / 0x100);
-            	val[n * 2 + 1] = (Char)(sht[n] );
+            	val[n * 2 + 0] = (Char)((sht[n] / 0x100) & 0xff);
+            	val[n * 2 + 1] = (Char)((sht[n]) & 0xff);
             }
             return val;
         }

@@ -618,6 +618,10 @@ static void queue_cycle(module *m)
 /* What the module has for a read of IN1 when nothing is queued; called with the lock held. */
 static message *next_in1(module *m)
 {
+    if (m->capturing && m->stop_requested) {
+        m->capturing = 0;
+        return status_word(0x0180);                  /* cancelled */
+    }
     if (m->reply) {
         message *msg = m->reply;
         m->reply = NULL;
@@ -625,10 +629,6 @@ static message *next_in1(module *m)
     }
     if (!m->capturing)
         return NULL;
-    if (m->stop_requested) {
-        m->capturing = 0;
-        return status_word(0x0180);                  /* cancelled */
-    }
     if (m->capture_kind == 2 && !m->trigger_fired) {
         pthread_mutex_unlock(&lock);
         usleep(1000);

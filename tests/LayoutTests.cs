@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using CALMELIO;
 using ModuleComm;
 using Xunit;
@@ -20,8 +21,9 @@ namespace Tests
         {
             Assert.Equal(0x12345678UL, ChngType.AryCharToLong(new char[] { (char)0x12, (char)0x34, (char)0x56, (char)0x78 }));
             Assert.Equal(0x1234, ChngType.AryCharToShort(new char[] { (char)0x12, (char)0x34 }));
-            Assert.Equal(new char[] { (char)0x12, (char)0x34, (char)0x56, (char)0x78 }, Wire(ChngType.LongToAryChar(0x12345678UL)));
-            Assert.Equal(new char[] { (char)0x12, (char)0x34 }, Wire(ChngType.ShortToAryChar(0x1234)));
+            Assert.Equal(new char[] { (char)0x12, (char)0x34, (char)0x56, (char)0x78 }, ChngType.LongToAryChar(0x12345678UL));
+            Assert.Equal(new char[] { (char)0x12, (char)0x34 }, ChngType.ShortToAryChar(0x1234));
+            Assert.Equal(new char[] { '\0', '\0', (char)0x12, (char)0x34, '\0', (char)0xFF }, ChngType.AryLongToAryChar(new ulong[] { 0x1234 }, 1).Concat(ChngType.AryShortToAryChar(new ushort[] { 0xFF }, 1)).ToArray());
             Assert.Equal(new ushort[] { 0x0102, 0x0304 }, ChngType.AryCharToAryShort(new char[] { (char)1, (char)2, (char)3, (char)4 }, 2));
 
             Assert.Equal(0x1234, ChngType.AryCharToShortWithSwap(new char[] { (char)0x34, (char)0x12 }));
@@ -105,8 +107,8 @@ namespace Tests
             char[] stored = new char[512];
             info.GetArrayChar(ref stored);
             // Written back big-endian at the same offsets, as CamDevice.GetImageHeader reads it.
-            Assert.Equal(new ushort[] { 0, 1024, 1 }, ChngType.AryCharToAryShort(Wire(stored), 3));
-            Assert.Equal((char)2, Wire(stored)[69]);
+            Assert.Equal(new ushort[] { 0, 1024, 1 }, ChngType.AryCharToAryShort(stored, 3));
+            Assert.Equal((char)2, stored[69]);
         }
 
         [Fact]
