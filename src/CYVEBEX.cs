@@ -5104,6 +5104,8 @@ else
                 {
                     return lDllReturn;
                 }
+                // Back to the default, so the exits below that set no code answer DCMERR_DRIVER.
+                lDllReturn = (Int64)ERROR.DCMERR_DRIVER;
                 if (nBootSize == 30000)
                 {
                     bB30000 = true;
@@ -5268,7 +5270,7 @@ else
             // Hide the dialog box of renewal 
             if (lDllReturn != 0)
             {
-                g_paFirmVerUp.Close();
+                g_paFirmVerUp.Hide();
             }
 
             // 終了

@@ -184,7 +184,7 @@ namespace CALMELIO
             ushort nLen;
             ushort nLengthOfAdd;
             ushort pCnt;
-            ushort nAddress;
+            uint nAddress;
             ushort nData;
             int nIndex;
             string arrStr = "";
@@ -218,9 +218,9 @@ namespace CALMELIO
                             arrStr += pBuffer[8];
                             arrStr += pBuffer[9];
                             nLengthOfAdd = 3;
-                            // The address is parsed as a ushort. A 24-bit or 32-bit address above
-                            // 0xFFFF overflows, the parse throws, and the line is skipped.
-                            nAddress = ushort.Parse(arrStr, System.Globalization.NumberStyles.AllowHexSpecifier);
+                            // 24-bit and 32-bit addresses are parsed as a uint, so records above 0xFFFF
+                            // land at their own address.
+                            nAddress = uint.Parse(arrStr, System.Globalization.NumberStyles.AllowHexSpecifier);
                             break;
                         /* 32 Bit address */
                         case '3':
@@ -229,7 +229,7 @@ namespace CALMELIO
                             arrStr += pBuffer[10];
                             arrStr += pBuffer[11];
                             nLengthOfAdd = 4;
-                            nAddress = ushort.Parse(arrStr, System.Globalization.NumberStyles.AllowHexSpecifier);
+                            nAddress = uint.Parse(arrStr, System.Globalization.NumberStyles.AllowHexSpecifier);
                             break;
                         /* securiry value for S0 or S5~S9 */
                         case '0':

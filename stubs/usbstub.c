@@ -274,9 +274,9 @@ static void board_status(module *m)
     uint32_t blocks = m->fw_data_size / 128;
     int poll = m->fw_polls++;
     put_be16(r, 0x55AA);
-    if (poll < 3) {                                  /* transfer: 0, 50, 100 % */
+    if (poll < 3) {                                  /* transfer: 0, 40, 80 % */
         put_be16(r + 2, 0);
-        put_be16(r + 4, (uint16_t)(poll * 50));
+        put_be16(r + 4, (uint16_t)(poll * 40));
     } else if (poll < 7) {                           /* check: growing block count */
         put_be16(r + 2, 1);
         put_be16(r + 4, (uint16_t)(blocks * (poll - 3) / 4));
