@@ -194,7 +194,9 @@ namespace CALMELIO
 
                     info.dbcc_name = new byte[nDevNameSize + 1];
 
-                    Marshal.PtrToStructure(msg.LParam, info);
+                    // A struct is copied out whole: the name arrives in the 255 bytes its layout
+                    // declares.
+                    info = (DEV_BROADCAST_DEVICEINTERFACE_1)Marshal.PtrToStructure(msg.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE_1));
 
                     char[] byteData = Encoding.Default.GetChars(info.dbcc_name);
                     strDevName = ChngType.AryCharToStringNotNull(byteData, info.dbcc_name.Length);
