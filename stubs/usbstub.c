@@ -214,9 +214,8 @@ static void reply_be32(module *m, uint32_t v) { put_be32(reply(m, 4), v); }
 static void reply_be16(module *m, uint16_t v) { put_be16(reply(m, 2), v); }
 static void reply_double(module *m, double v) { put_double(reply(m, 8), v); }
 
-static void reply_text(module *m, uint8_t *out, const char *text, int width, uint8_t pad)
+static void put_text(uint8_t *out, const char *text, int width, uint8_t pad)
 {
-    (void)m;
     memset(out, pad, width);
     memcpy(out, text, strnlen(text, width));
 }
@@ -306,17 +305,17 @@ static void command(int index, uint32_t cmd, const uint8_t *p, uint32_t len)
         break;
     case CMD_GET_MODULE_INFO:                        /* vendor, product, serial, firmware */
         r = reply(m, 128);
-        reply_text(m, r, "Stand-in", 32, 0xFF);
-        reply_text(m, r + 32, "Linear 1024-pixel module", 32, 0xFF);
+        put_text(r, "Stand-in", 32, 0xFF);
+        put_text(r + 32, "Linear 1024-pixel module", 32, 0xFF);
         snprintf(text, sizeof text, "S%07d", index + 1);
-        reply_text(m, r + 64, text, 32, 0xFF);
+        put_text(r + 64, text, 32, 0xFF);
         snprintf(text, sizeof text, "%d.%02d", m->fw_major, m->fw_minor);
-        reply_text(m, r + 96, text, 32, 0xFF);
+        put_text(r + 96, text, 32, 0xFF);
         break;
     case CMD_GET_SPECTRO_INFO:
         r = reply(m, 24);
-        reply_text(m, r, "F3", 8, ' ');
-        reply_text(m, r + 8, "CMOS 1024", 16, ' ');
+        put_text(r, "F3", 8, ' ');
+        put_text(r + 8, "CMOS 1024", 16, ' ');
         break;
     case CMD_GET_MODULE_PROP:                        /* pixel, resolution, modes */
         r = reply(m, 24);
@@ -546,7 +545,7 @@ static void command(int index, uint32_t cmd, const uint8_t *p, uint32_t len)
         }
         break;
     case CMD_GET_BOOT_VERSION:
-        reply_text(m, reply(m, 32), "BOOT30000 1.00", 32, 0xFF);
+        put_text(reply(m, 32), "BOOT30000 1.00", 32, 0xFF);
         break;
     default:
         break;
