@@ -169,8 +169,6 @@ namespace CALMELIO
         private bool IsDeviceNameMatch( Message msg )
         {
             bool bMatch = false;
-            int nDevNameSize = 0;
-            int nDevNameSize2 = 0;
             string strDevName = null;
             string strSearch = null;
 
@@ -184,15 +182,6 @@ namespace CALMELIO
                 if( broadcast_dev.dbch_devicetype == CALNOREN_DEVTYP_DEVICEINTERFACE )
                 {
                     DEV_BROADCAST_DEVICEINTERFACE_1 info;
-
-                    info = new DEV_BROADCAST_DEVICEINTERFACE_1();
-
-                    // Name length is taken from the total size. For example, a dbch_size of 112
-                    // gives (112 - 32) / 2 = 40, so the array below holds 41 bytes.
-                    nDevNameSize2 = (broadcast_dev.dbch_size - 32) / 2;
-                    nDevNameSize = System.Convert.ToInt32(nDevNameSize2);
-
-                    info.dbcc_name = new byte[nDevNameSize + 1];
 
                     // A struct is copied out whole: the name arrives in the 255 bytes its layout
                     // declares.

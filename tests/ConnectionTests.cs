@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using CALMELIO;
 using ModuleComm;
 using Xunit;
@@ -77,8 +76,7 @@ namespace Tests
                 // The version the driver parsed when it opened the module is the one reported.
                 string[] firmware = info.firmware.TrimEnd('\u00FF').Split('.');
                 long major = 0, minor = 0;
-                var devices = (Array)typeof(CYVEBEX).GetField("g_paCamDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
-                ((CamDevice)devices.GetValue(1)).GetFirmVer(ref major, ref minor);
+                ModuleFixture.Device(driver, 1).GetFirmVer(ref major, ref minor);
                 Assert.Equal(long.Parse(firmware[0]), major);
                 Assert.Equal(long.Parse(firmware[1]), minor);
 

@@ -99,12 +99,6 @@ namespace Tests
 
     public class FirmwareTests : ModuleFixture
     {
-        CamDevice Device()
-        {
-            var devices = (Array)typeof(CYVEBEX).GetField("g_paCamDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
-            return (CamDevice)devices.GetValue((int)Id);
-        }
-
         long[] Firmware()
         {
             var info = new Usb2Struct.CModuleInformation();
@@ -155,7 +149,7 @@ namespace Tests
         [Fact]
         public void FirmwareUpdateStatusIsMappedToProgress()
         {
-            CamDevice device = Device();
+            CamDevice device = Device(driver, (int)Id);
             char[] reply = new char[2];
             ulong length = 0;
             Assert.Equal(-1, device.GetFirmUpStatus(1280));                // running: no ROM id

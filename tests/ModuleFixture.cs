@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using CALMELIO;
 using ModuleComm;
 using Xunit;
@@ -22,6 +23,13 @@ namespace Tests
         {
             driver.USB2_close(Id);
             driver.USB2_uninitialize();
+        }
+
+        // The CamDevice the driver keeps for a module's slot.
+        internal static CamDevice Device(CYVEBEX driver, int slot)
+        {
+            var devices = (Array)typeof(CYVEBEX).GetField("g_paCamDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
+            return (CamDevice)devices.GetValue(slot);
         }
 
         protected static void Is(ERROR expected, long actual)

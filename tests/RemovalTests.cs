@@ -11,14 +11,6 @@ namespace Tests
 {
     public class RemovalTests : ModuleFixture
     {
-        const int WM_DEVICECHANGE = 0x219, DBT_DEVICEARRIVAL = 0x8000, DBT_DEVICEREMOVECOMPLETE = 0x8004;
-
-        CamDevice Device(int slot)
-        {
-            var devices = (Array)typeof(CYVEBEX).GetField("g_paCamDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
-            return (CamDevice)devices.GetValue(slot);
-        }
-
         // Windows' part: a DEV_BROADCAST_DEVICEINTERFACE (header with size and type 5, class
         // GUID, UTF-16 name) handed to the module's window as WM_DEVICECHANGE.
         static void Broadcast(USBRemovableCheck window, int change, string name)
@@ -30,10 +22,10 @@ namespace Tests
             {
                 Marshal.Copy(new byte[size + 512], 0, memory, size + 512);
                 Marshal.WriteInt32(memory, 0, size);
-                Marshal.WriteInt32(memory, 4, 5);
-                Marshal.Copy(new Guid("63275336-530B-4069-92b6-5f8ae3465462").ToByteArray(), 0, memory + 12, 16);
+                Marshal.WriteInt32(memory, 4, SetupAPI.DBT_DEVTYP_DEVICEINTERFACE);
+                Marshal.Copy(new Guid(SetupAPI.D_FENRAREL29_USB1DEVICE_GUID).ToByteArray(), 0, memory + 12, 16);
                 Marshal.Copy(text, 0, memory + 28, text.Length);
-                var args = new object[] { Message.Create(window.Handle, WM_DEVICECHANGE, (IntPtr)change, memory) };
+                var args = new object[] { Message.Create(window.Handle, SetupAPI.WM_DEVICECHANGE, (IntPtr)change, memory) };
                 typeof(USBRemovableCheck).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, args);
             }
             finally
@@ -45,20 +37,20 @@ namespace Tests
         [Fact]
         public void RemovedModuleIsNoticed()
         {
-            CamDevice device = Device((int)Id);
+            CamDevice device = Device(driver, (int)Id);
             string path = device.winusb.m_devicePath;
             var info = new Usb2Struct.CModuleInformation();
 
-            Broadcast(device.m_USBRMVCHK, DBT_DEVICEREMOVECOMPLETE, Device(1).winusb.m_devicePath);
+            Broadcast(device.m_USBRMVCHK, SetupAPI.DBT_DEVICEREMOVECOMPLETE, Device(driver, 1).winusb.m_devicePath);
             Assert.False(device.IsRemoveDevice());
 
-            Broadcast(device.m_USBRMVCHK, DBT_DEVICEREMOVECOMPLETE, path.ToUpperInvariant());
+            Broadcast(device.m_USBRMVCHK, SetupAPI.DBT_DEVICEREMOVECOMPLETE, path.ToUpperInvariant());
             Assert.True(device.IsRemoveDevice());
             Is(ERROR.DCMERR_DRIVER, driver.USB2_getModuleInformation(Id, ref info));
             Is(ERROR.DCMERR_DRIVER, driver.USB2_setExposureTime(Id, 5000));
             Assert.Equal(Ok, driver.USB2_getModuleInformation(1, ref info));
 
-            Broadcast(device.m_USBRMVCHK, DBT_DEVICEARRIVAL, path);
+            Broadcast(device.m_USBRMVCHK, SetupAPI.DBT_DEVICEARRIVAL, path);
             Assert.False(device.IsRemoveDevice());
             Assert.Equal(Ok, driver.USB2_getModuleInformation(Id, ref info));
         }
