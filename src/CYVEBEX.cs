@@ -165,8 +165,9 @@ namespace CALMELIO
 					    try
 					    {
 						    // If the named mutex already exists, bNewFlg stays true and this slot
-						    // is not set up. Its CamDevice object is left without a winusb member.
-						    g_paCamDevice[nCount].m_hDevMutex = Mutex.OpenExisting(szMutexName); 
+						    // is not set up: it is left empty, as an unused slot.
+						    Mutex.OpenExisting(szMutexName).Close();
+						    g_paCamDevice[nCount] = null;
 					    }
 					    catch (WaitHandleCannotBeOpenedException)
 					    {
@@ -592,13 +593,18 @@ else
                     return (Int64)ERROR.DCMERR_DEVICEID;
                 }
                 // Revision ready judgment 
+                // A refused open releases the mutex it created, so the module stays free.
                 if (g_bFirmUpdate)
                 {
+                    g_paCamDevice[nDeviceNo].m_hDevMutex.ReleaseMutex();
+                    g_paCamDevice[nDeviceNo].m_hDevMutex.Close();
                     return (Int64)ERROR.DCMERR_FIRMUPDATE;
                 }
                 // Decision capturing result execution during 
                 if (g_paCamDevice[nDeviceNo].m_bCaptureFlag)
                 {
+                    g_paCamDevice[nDeviceNo].m_hDevMutex.ReleaseMutex();
+                    g_paCamDevice[nDeviceNo].m_hDevMutex.Close();
                     return (Int64)ERROR.DCMERR_EXECPROHIBIT;
                 }
                 //-------
@@ -2306,7 +2312,7 @@ else
                 // Boot information check 
                 if (!g_paCamDevice[nDeviceNo].m_bFirmCurrupted)
                 {
-                    return (Int64)ERROR.DCMERR_FIRMUPDATE;
+                    return (Int64)ERROR.DCMERR_FIRMCURRUPTED;
                 }
                 // Decision capturing result execution during 
                 if (g_paCamDevice[nDeviceNo].m_bCaptureFlag)
@@ -4071,7 +4077,7 @@ else
                 if (g_paCamDevice[nDeviceNo].m_nCaptureMode == (int)CAPTURE_MODE.CAPTURE_BULB_LOW
                     && g_paCamDevice[nDeviceNo].m_nTrrigerMode == (int)TRIGGER_MODE.TRIGGER_BULB)
                 {
-                    nRtn = USB2_setDataPosition(id, 1);
+                    USB2_setDataPosition(id, 1);
                 }
 
                 // In order to execute capturing result
@@ -4133,6 +4139,11 @@ else
 
                     }
 
+                }
+                // A start the module refused or did not answer leaves no capture running.
+                if (nRtn != (Int64)ERROR.DCMERR_NOERROR)
+                {
+                    g_paCamDevice[nDeviceNo].SetCaptureFlag(false);
                 }
 
             }
@@ -5102,7 +5113,7 @@ else
                 lDllReturn = GetBootSize(id, ref nBootSize);
                 if (lDllReturn != 0)
                 {
-                    return lDllReturn;
+                    goto EXIT;
                 }
                 // Back to the default, so the exits below that set no code answer DCMERR_DRIVER.
                 lDllReturn = (Int64)ERROR.DCMERR_DRIVER;
@@ -5161,7 +5172,7 @@ else
                 }
 
                 // part character model, method file character model to use 
-                if (GetModelNo(nDeviceNo, szModelName, 10) && path.IndexOf(szModelName) != 0)
+                if (GetModelNo(nDeviceNo, ref szModelName, 10) && path.IndexOf(szModelName) != 0)
                 {
                     lDllReturn = (Int64)ERROR.DCMERR_CANTUPFW;
                     goto EXIT;
@@ -5414,7 +5425,7 @@ else
 
 	    /////////////////////////////////////////////////////////////////////////////////////////////
 	    // Model acquisition 
-	    internal bool GetModelNo(int iDeviceNo, String pszFirmModelName, uint dwBufferSize)
+	    internal bool GetModelNo(int iDeviceNo, ref String pszFirmModelName, uint dwBufferSize)
 	    {
 		    CAMERA_DEVICEID_FORMAT stDeviceFormat = new CAMERA_DEVICEID_FORMAT();
 		    char[] cDummy = new char[10];
@@ -5463,17 +5474,16 @@ else
                 cDummy = szWkChar.ToCharArray(0, 10);
                 cDummy[9] = '\0';
 
-                // The loop runs to MAX_PATH inclusive, so both fn and g_szMyPath need MAX_PATH + 1
-                // entries. Any exception here makes the method return false.
-                for (int i = 0; i <= MAX_PATH; i++) fn[i] = g_szMyPath[i];
-                szWkCharSt = fn.ToString();
-                szWk = szWkCharSt.Substring(0, MAX_PATH);
+                // The folder is copied up to its own length, at most MAX_PATH chars.
+                for (int i = 0; i < MAX_PATH && i < g_szMyPath.Length; i++) fn[i] = g_szMyPath[i];
+                szWkCharSt = new string(fn).TrimEnd('\0');
+                szWk = szWkCharSt;
 
 				if(szWk.Length + STR_INIFILE_NAME.Length >= MAX_PATH)
 				{
 					return false;
 				}
-				szWk = STR_INIFILE_NAME;
+				szWk += STR_INIFILE_NAME;
 
 
                 char[] ca = new char[2];
@@ -5598,7 +5608,7 @@ else
 			
 			    bReturn = true;
             }
-		    catch(Exception){return false;} 
+		    catch(Exception){bReturn = false;} 
 
         EXIT:
 

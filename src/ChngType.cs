@@ -111,7 +111,7 @@ namespace CALMELIO
 		/// </summary>
         public static string AryCharToString(Char[] chr, int length)
         {
-            string val = new String(chr);
+            string val = new String(chr, 0, length);
         	return val;
         }
         public static string AryCharToStringNotNull(Char[] chr, int length)

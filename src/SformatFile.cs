@@ -94,7 +94,7 @@ namespace CALMELIO
         public bool ReadSfile(string pFileName, uint dwBufferSize)
         {
             uint k;
-            StreamReader readfile;
+            StreamReader readfile = null;
             string wkstr;
 
             if (m_pRomBuffer != null)
@@ -149,11 +149,14 @@ namespace CALMELIO
                     wkstr = readfile.ReadLine();
                 }
 
-                // On an exception the reader is not closed.
                 readfile.Close();
             }
             catch (Exception)
             {
+                if (readfile != null)
+                {
+                    readfile.Close();
+                }
                 return false;
             }
 

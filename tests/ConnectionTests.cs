@@ -25,6 +25,18 @@ namespace Tests
                 Assert.Equal(Ok, driver.USB2_getModuleConnectionList(list, ref number));
                 Assert.Equal(2, number);
                 Assert.Equal(new short[] { 0, 1 }, new[] { list[0], list[1] });
+
+                // Another caller's initialize leaves out the module that this one holds open.
+                Assert.Equal(Ok, driver.USB2_open(0));
+                var other = new CYVEBEX();
+                Assert.Equal(Ok, other.USB2_initialize());
+                Assert.Equal(Ok, other.USB2_getModuleConnectionList(list, ref number));
+                Assert.Equal(1, number);
+                Assert.Equal(1, list[0]);
+                Assert.Equal(Ok, other.USB2_uninitialize());
+                Assert.Equal(Ok, other.USB2_initialize());
+                Assert.Equal(Ok, other.USB2_uninitialize());
+                Assert.Equal(Ok, driver.USB2_close(0));
             }
             finally
             {
@@ -82,7 +94,7 @@ namespace Tests
 
                 var spectro = new Usb2Struct.CSpectroInformation();
                 Assert.Equal(Ok, driver.USB2_getSpectroInformation(1, ref spectro));
-                Assert.Equal(Usb2Struct.D_TYPE_CMOS_1024PIXEL, spectro.unit.Substring(0, 2));
+                Assert.Equal(Usb2Struct.D_TYPE_CMOS_1024PIXEL, spectro.unit.TrimEnd());
 
                 string boot = "";
                 Assert.Equal(Ok, driver.USB2_GetBootVersion(1, ref boot));

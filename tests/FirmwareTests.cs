@@ -112,8 +112,8 @@ namespace Tests
             long[] before = Firmware();
             string path = SFile.Firmware((int)before[0] + 1, 2);
 
-            // Other calls are refused while the download runs.
-            long during = Ok;
+            // Other calls are refused while the download runs, opening another module too.
+            long during = Ok, opening = Ok;
             var other = new Thread(() =>
             {
                 var info = new Usb2Struct.CModuleInformation();
@@ -122,11 +122,15 @@ namespace Tests
                     Thread.Sleep(5);
                     during = driver.USB2_getModuleInformation(Id, ref info);
                 }
+                opening = driver.USB2_open(1);
             });
             other.Start();
             Assert.Equal(Ok, driver.USB2_downloadFirmware(Id, path, 0));
             other.Join();
             Is(ERROR.DCMERR_FIRMUPDATE, during);
+            Is(ERROR.DCMERR_FIRMUPDATE, opening);
+            Assert.Equal(Ok, driver.USB2_open(1));
+            Assert.Equal(Ok, driver.USB2_close(1));
 
             var dialog = (Form)typeof(CYVEBEX).GetField("g_paFirmVerUp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
             var bar = (ProgressBar)typeof(FirmVerUp).GetField("progressBar1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
