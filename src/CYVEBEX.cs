@@ -3982,6 +3982,10 @@ else
                     // Decision capturing result
                     if (!g_paCamDevice[nDeviceNo].m_bCaptureFlag)
                     {
+                        // The slots are sized from the image size, so it is read first.
+                        Int64 n64_SensorX = 0;
+                        Int64 n64_SensorY = 0;
+                        USB2_getImageSize(id, ref n64_SensorX, ref n64_SensorY);
                         if (g_paCamDevice[nDeviceNo].AlocImageBuffer(frame))
                         {
                             // method capture number of sheets 

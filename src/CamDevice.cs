@@ -83,9 +83,9 @@ namespace CALMELIO
         public byte eIn1;
         public byte eIn2;
         //シグナルハンドル
-        private static ManualResetEvent m_hEventImgReady;       //画像完了シグナル
-        private static ManualResetEvent m_hEventValidBegin;     //転送開始通知
-        private static ManualResetEvent m_hEventLostFrame;      //ロストフレーム通知
+        private ManualResetEvent m_hEventImgReady;       //画像完了シグナル
+        private ManualResetEvent m_hEventValidBegin;     //転送開始通知
+        private ManualResetEvent m_hEventLostFrame;      //ロストフレーム通知
 
         [DllImport("kernel32.dll")]
         private static extern bool QueryPerformanceFrequency(out long lpFrequency);
@@ -107,8 +107,7 @@ namespace CALMELIO
             {
                 m_cImageBuffer = new ImageBuffer();     //ImageBufferクラスのインスタンス生成
 
-                // These events are static, so a later CamDevice replaces them for every instance;
-                // SetEventHandle also swaps them for caller-owned events.
+                // Each module has its own events; SetEventHandle swaps them for caller-owned events.
                 m_hEventImgReady = new ManualResetEvent(false);
                 m_hEventValidBegin = new ManualResetEvent(false);
                 m_hEventLostFrame = new ManualResetEvent(false);
@@ -152,7 +151,11 @@ namespace CALMELIO
                 m_lStartTime = 0;
                 m_nTrrigerMode = 0;
 
-                m_mutex = new Mutex();
+                // One mutex for every instance, made by the first.
+                if (m_mutex == null)
+                {
+                    m_mutex = new Mutex();
+                }
 
                 m_Info = new Usb2Struct.HeaderInfo();
             }
@@ -824,7 +827,7 @@ namespace CALMELIO
                     }
 
                 }
-                while (CheckDevice() == true && (m_lCaptureMode != 0 || ulDataSize == 0));
+                while (CheckDevice() == true && (m_lCaptureMode != 0 || ulDataSize != 0));
             }
             catch (System.Exception)
             {
@@ -895,7 +898,7 @@ namespace CALMELIO
             {
 
                 // One static mutex covers every instance, so one command and its reply run at a
-                // time; if an exception is thrown before ReleaseMutex, the mutex stays held.
+                // time; a command that throws releases it in the catch below.
                 m_mutex.WaitOne();
 
                 cComm = new ModuleComm.CAMERA_COMM_FORMAT();
@@ -964,6 +967,7 @@ namespace CALMELIO
             }
             catch (System.Exception)
             {
+                m_mutex.ReleaseMutex();
                 return false;
             }
 

@@ -95,13 +95,16 @@ namespace CALMELIO
             }
             try
             {
+                m_mutex.WaitOne();
                 // The offset is in Chars. With m_nImageDataSize 1000, dwDataLen 100, buffer 2 and
                 // slot 3, the start is (2*1000+3*100)*2 = 4600 and the length is 200.
                 Array.Clear(m_pwImageData,
                     (int)((dwBufferNo * m_nImageDataSize + no * dwDataLen) * DATA_SIZE), (int)(dwDataLen * DATA_SIZE));
+                m_mutex.ReleaseMutex();
             }
             catch (Exception)
             {
+                m_mutex.ReleaseMutex();
             }
         }
 
@@ -219,6 +222,7 @@ namespace CALMELIO
             }
             catch (Exception)
             {
+                m_mutex.ReleaseMutex();
                 return false;
             }
             ret = true;
@@ -290,6 +294,7 @@ namespace CALMELIO
             }
             catch (Exception)
             {
+                m_mutex.ReleaseMutex();
                 return false;
             }            
             ret = true;
@@ -317,6 +322,7 @@ namespace CALMELIO
             }
             catch (Exception)
             {
+                m_mutex.ReleaseMutex();
                 return false;
             }            
             ret = true;

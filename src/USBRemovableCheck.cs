@@ -234,6 +234,7 @@ namespace CALMELIO
 
                 // Flags 0 sends notifications as window messages to this form's handle.
                 m_deviceNotificationHandle = (IntPtr)SetupAPI.RegisterDeviceNotification(this.Handle, devBroadCastInterface, 0);
+                Marshal.FreeHGlobal(devBroadCastInterface);
             }
             catch( Exception )
             {
@@ -286,6 +287,8 @@ namespace CALMELIO
                 {
                     components.Dispose();
                 }
+                // The finalizer that would release the registration is suppressed by Dispose.
+                SetupAPI.UnregisterDeviceNotification(m_deviceNotificationHandle);
             }
             base.Dispose( disposing );
         }

@@ -333,6 +333,10 @@ namespace CALMELIO
                 // In bmRequestType, bit 7 set means device-to-host and bits 6–5 = 10 mean a vendor
                 // request.
                 SetupPacket.RequestType = 0xC3;
+                SetupPacket.Request = byRequest;
+                SetupPacket.Value = usValue;
+                SetupPacket.Index = usIndex;
+                SetupPacket.Length = usLength;
 
                 bWinUSBStatus = WinUSBDevice.WinUsb_ControlTransfer(hWinUsb, SetupPacket, arybyBuffer, usLength, ref ulLengthTransferred, new IntPtr());
 
@@ -389,6 +393,10 @@ namespace CALMELIO
                 // In bmRequestType, bit 7 clear means host-to-device and bits 6–5 = 10 mean a
                 // vendor request.
                 SetupPacket.RequestType = 0x43;
+                SetupPacket.Request = byRequest;
+                SetupPacket.Value = usValue;
+                SetupPacket.Index = usIndex;
+                SetupPacket.Length = usLength;
 
                 bWinUSBStatus = WinUSBDevice.WinUsb_ControlTransfer(hWinUsb, SetupPacket, arybyBuffer, usLength, ref ulLengthTransferred, new IntPtr());
 

@@ -561,10 +561,13 @@ static message *status_word(uint16_t status)
     return msg;
 }
 
-/* Queues one capture cycle: status on IN1, header and frames on IN2, readout time on IN1. */
+/* Queues one capture cycle: status on IN1, header and frames on IN2, readout time on IN1.
+ * A single capture sends its data count in cycles of at most one transfer (transmit frames). */
 static void queue_cycle(module *m)
 {
     int frames = m->capture_kind == 1 ? m->transmit : m->data_count;
+    if (m->capture_kind == 0)
+        frames = m->data_count - (int)m->frame < m->transmit ? m->data_count - (int)m->frame : m->transmit;
     uint32_t readout = 100 + 2u * m->size_x;
     if (frames < 1)
         frames = 1;
@@ -608,8 +611,8 @@ static void queue_cycle(module *m)
     put_be16(time->data + 4, (uint16_t)readout);
     push(&m->in1, time);
     m->cycles++;
-    if (m->capture_kind == 0)
-        m->capturing = 0;                            /* single: one cycle */
+    if (m->capture_kind == 0 && (int)m->frame >= m->data_count)
+        m->capturing = 0;                            /* single: all frames sent */
     if (m->capture_kind == 2)
         m->trigger_fired = 0;                        /* trigger: one cycle per trigger */
 }
@@ -871,12 +874,15 @@ int WinUsb_ResetPipe(winusb_handle *h, uint8_t pipe, void *overlapped)
     return m != NULL;
 }
 
-/* Vendor requests: an IN request reads the module's status data, an OUT request is taken. */
+/* Vendor requests: an IN request reads the module's status data, an OUT request is taken.
+ * As on Windows, no more bytes move than the setup packet's length asks for. */
 int WinUsb_ControlTransfer(winusb_handle *h, setup_packet setup, uint8_t *buffer, uint32_t length, uint32_t *transferred, void *overlapped)
 {
     (void)overlapped;
     pthread_mutex_lock(&lock);
     module *m = module_of(h);
+    if (length > setup.Length)
+        length = setup.Length;
     if (m && (setup.RequestType & 0x80)) {
         for (uint32_t i = 0; i < length; i++)
             buffer[i] = i == 0 ? (uint8_t)m->cooling : i == 1 ? (uint8_t)m->peltier : 0;

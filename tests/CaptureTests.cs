@@ -37,12 +37,12 @@ namespace Tests
             base.Dispose();
         }
 
-        long WaitForFrames(long atLeast, ref long index)
+        long WaitForFrames(long atLeast, ref long index, long id = Id)
         {
             long frames = 0;
             for (int i = 0; i < 500; i++)
             {
-                long code = driver.USB2_getCaptureStatus(Id, ref frames, ref index);
+                long code = driver.USB2_getCaptureStatus(id, ref frames, ref index);
                 if (code == Ok && frames >= atLeast)
                 {
                     return frames;
@@ -53,11 +53,11 @@ namespace Tests
             throw new TimeoutException("no frame");
         }
 
-        ushort[] Image(long index)
+        ushort[] Image(long index, long id = Id)
         {
             ushort[] image = new ushort[x * y];
             ulong[] time = new ulong[1];
-            Assert.Equal(Ok, driver.USB2_getImageData(Id, ref image, index, 1, ref time));
+            Assert.Equal(Ok, driver.USB2_getImageData(id, ref image, index, 1, ref time));
             return image;
         }
 
@@ -67,9 +67,12 @@ namespace Tests
             Assert.Equal(Ok, driver.USB2_setAdOffset(Id, 100));
             Assert.Equal(Ok, driver.USB2_allocateBuffer(Id, 2));
             var ready = new ManualResetEvent(false);
+            var otherReady = new ManualResetEvent(false);
             Assert.Equal(Ok, driver.USB2_setEventHandle(Id, (long)CAPTURE_EVENT.CAPTURE_EVENT_END_CAPTURE, ready));
+            Assert.Equal(Ok, driver.USB2_setEventHandle(1, (long)CAPTURE_EVENT.CAPTURE_EVENT_END_CAPTURE, otherReady));
             Assert.Equal(Ok, driver.USB2_captureStart(Id, 2));
             Assert.True(ready.WaitOne(5000));
+            Assert.False(otherReady.WaitOne(0));
 
             long index = -1;
             Assert.Equal(1, WaitForFrames(1, ref index));
@@ -90,6 +93,21 @@ namespace Tests
             Assert.Equal(Ok, driver.USB2_getModuleReadoutTime(Id, ref readout));
             Assert.Equal(0.002148, readout, 9);
             Assert.Equal(Ok, driver.USB2_releaseBuffer(Id));
+        }
+
+        [Fact]
+        public void SingleCaptureOfSeveralFrames()
+        {
+            // One frame a transfer, so the three frames come under three headers.
+            Assert.Equal(Ok, driver.USB2_setDataCount(Id, 3));
+            Assert.Equal(Ok, driver.USB2_allocateBuffer(Id, 3));
+            var ready = new ManualResetEvent(false);
+            Assert.Equal(Ok, driver.USB2_setEventHandle(Id, (long)CAPTURE_EVENT.CAPTURE_EVENT_END_CAPTURE, ready));
+            Assert.Equal(Ok, driver.USB2_captureStart(Id, 3));
+            Assert.True(ready.WaitOne(5000));
+            long index = -1;
+            Assert.Equal(3, WaitForFrames(3, ref index));
+            Assert.Equal(new[] { 50, 51, 52 }, new int[] { Image(0)[0], Image(1)[0], Image(2)[0] });
         }
 
         [Fact]
@@ -125,6 +143,39 @@ namespace Tests
             // The newest slot holds the last frame, the one before it the frame before.
             Assert.Equal(50 + frames - 1, Image(index)[0]);
             Assert.Equal(50 + frames - 2, Image((index + 2) % 3)[0]);
+
+            // A time array shorter than the transfer is refused, and the capture goes on.
+            Assert.Equal(Ok, driver.USB2_setDataCount(Id, 2));
+            Assert.Equal(Ok, driver.USB2_setDataTransmit(Id, 2));
+            Assert.Equal(Ok, driver.USB2_allocateBuffer(Id, 3));
+            Assert.Equal(Ok, driver.USB2_captureStart(Id, 3));
+            WaitForFrames(1, ref index);
+            ushort[] pair = new ushort[x * y * 2];
+            ulong[] times = new ulong[1];
+            Is(ERROR.DCMERR_GETIMAGE, driver.USB2_getImageData(Id, ref pair, index, 1, ref times));
+            WaitForFrames(3, ref index);
+            Assert.Equal(Ok, driver.USB2_captureStop(Id));
+            Thread.Sleep(200);
+
+            // Buffers allocated before the image size was read keep a slot each.
+            Assert.Equal(Ok, driver.USB2_open(1));
+            try
+            {
+                Assert.Equal(Ok, driver.USB2_setCaptureMode(1, (long)CAPTURE_MODE.CAPTURE_FAST));
+                Assert.Equal(Ok, driver.USB2_allocateBuffer(1, 2));
+                Assert.Equal(Ok, driver.USB2_captureStart(1, 2));
+                frames = WaitForFrames(2, ref index, 1);
+                Assert.Equal(Ok, driver.USB2_captureStop(1));
+                Thread.Sleep(200);
+                Assert.Equal(1, Math.Abs(Image(0, 1)[0] - Image(1, 1)[0]));
+            }
+            finally
+            {
+                driver.USB2_captureStop(1);
+                driver.USB2_setCaptureMode(1, (long)CAPTURE_MODE.CAPTURE_STANDARD);
+                driver.USB2_releaseBuffer(1);
+                driver.USB2_close(1);
+            }
 
             double time = 0;
             Assert.Equal(Ok, driver.USB2_setExposureTime(Id, 6000));

@@ -99,6 +99,16 @@ namespace Tests
                 string boot = "";
                 Assert.Equal(Ok, driver.USB2_GetBootVersion(1, ref boot));
                 Assert.Equal('3', boot[4]);
+
+                // A command that fails on the way leaves the pipes free for another thread.
+                char[] none = null;
+                ulong length = 0;
+                Assert.False(ModuleFixture.Device(driver, 1).SentCommand((uint)COMMAND.USB2_GET_MODULE_INFO, null, 0, ref none, 2, ref length));
+                long code = -1;
+                var other = new System.Threading.Thread(() => code = driver.USB2_getModuleInformation(1, ref info)) { IsBackground = true };
+                other.Start();
+                Assert.True(other.Join(5000));
+                Assert.Equal(Ok, code);
             }
             finally
             {

@@ -300,6 +300,9 @@ namespace Tests
         {
             // Both control transfers run, and the call keeps its own DCMERR_DRIVER.
             Is(ERROR.DCMERR_DRIVER, driver.USB2_GetParameter(Id));
+            // A vendor IN request carries its length: the module sends that many bytes.
+            byte[] status = new byte[2];
+            Assert.Equal(0, Device(driver, (int)Id).winusb.USB_ControlInRequest(IntPtr.Zero, 1, 0, 0, 2, ref status));
             Is(ERROR.DCMERR_NULLPOINTER, driver.USB2_reserved(null));
             Is(ERROR.DCMERR_SUCCESS, driver.USB2_reserved(new Usb2Struct.Reserved()));
         }
