@@ -5480,8 +5480,7 @@ else
 
                 // The folder is copied up to its own length, at most MAX_PATH chars.
                 for (int i = 0; i < MAX_PATH && i < g_szMyPath.Length; i++) fn[i] = g_szMyPath[i];
-                szWkCharSt = new string(fn).TrimEnd('\0');
-                szWk = szWkCharSt;
+                szWk = new string(fn).TrimEnd('\0');
 
 				if(szWk.Length + STR_INIFILE_NAME.Length >= MAX_PATH)
 				{

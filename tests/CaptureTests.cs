@@ -164,7 +164,7 @@ namespace Tests
                 Assert.Equal(Ok, driver.USB2_setCaptureMode(1, (long)CAPTURE_MODE.CAPTURE_FAST));
                 Assert.Equal(Ok, driver.USB2_allocateBuffer(1, 2));
                 Assert.Equal(Ok, driver.USB2_captureStart(1, 2));
-                frames = WaitForFrames(2, ref index, 1);
+                WaitForFrames(2, ref index, 1);
                 Assert.Equal(Ok, driver.USB2_captureStop(1));
                 Thread.Sleep(200);
                 Assert.Equal(1, Math.Abs(Image(0, 1)[0] - Image(1, 1)[0]));
