@@ -22,11 +22,11 @@ namespace CALMELIO
         /// Value of the Windows device-change window message; WndProc compares every incoming
         /// message against it.
         /// </summary>
-        public const int CALNOREN_DEVICECHANGE = 0x219;
-        public const int CALNOREN_SHNOTIFY = 0x401;
-        public const int CALNOREN_DEVICEARRIVAL = 0x8000;
-        public const int CALNOREN_DEVICEREMOVECOMPLETE = 0x8004;
-        public const int CALNOREN_DEVTYP_DEVICEINTERFACE = 0x05;    
+        public const int WM_DEVICECHANGE = 0x219;
+        public const int WM_SHNOTIFY = 0x401;
+        public const int DBT_DEVICEARRIVAL = 0x8000;
+        public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+        public const int DBT_DEVTYP_DEVICEINTERFACE = 0x05;    
         
         public enum SHCNF
         {
@@ -122,7 +122,7 @@ namespace CALMELIO
         {
             try
             {
-                if( m.Msg == CALNOREN_DEVICECHANGE )
+                if( m.Msg == WM_DEVICECHANGE )
                 {
                     OnDeviceChange( m );
                 }
@@ -140,7 +140,7 @@ namespace CALMELIO
             {
                 IntPtr wParam = msg.WParam;
 
-                if( wParam.ToInt32() == CALNOREN_DEVICEARRIVAL )
+                if( wParam.ToInt32() == DBT_DEVICEARRIVAL )
                 {
                     if( true == IsDeviceNameMatch( msg ) )
                     {
@@ -148,7 +148,7 @@ namespace CALMELIO
                     }
                 }
 
-                else if( msg.WParam.ToInt32() == CALNOREN_DEVICEREMOVECOMPLETE )
+                else if( msg.WParam.ToInt32() == DBT_DEVICEREMOVECOMPLETE )
                 {
                     if( true == IsDeviceNameMatch( msg ) )
                     {
@@ -179,7 +179,7 @@ namespace CALMELIO
                 // the larger interface layout is assumed.
                 broadcast_dev = (SetupAPI.DEV_BROADCAST_HDR)msg.GetLParam(typeof(SetupAPI.DEV_BROADCAST_HDR));
 
-                if( broadcast_dev.dbch_devicetype == CALNOREN_DEVTYP_DEVICEINTERFACE )
+                if( broadcast_dev.dbch_devicetype == DBT_DEVTYP_DEVICEINTERFACE )
                 {
                     DEV_BROADCAST_DEVICEINTERFACE_1 info;
 
@@ -223,7 +223,7 @@ namespace CALMELIO
                 nDevBroadcastSize = Marshal.SizeOf(dbh);
 
                 dbh.dbcc_size = nDevBroadcastSize;
-                dbh.dbcc_devicetype = CALNOREN_DEVTYP_DEVICEINTERFACE;
+                dbh.dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE;
                 dbh.dbcc_reserved = 0;
                 // Same interface class GUID as WinUSB.openDevice and UsbDevice.getDeviceList; all
                 // three must stay in sync or removal tracking watches a different class.
@@ -253,7 +253,7 @@ namespace CALMELIO
                                             this.Handle,
                                             SHCNF.SHCNF_TYPE,
                                             SHCNE.SHCNE_MEDIAINSERTED | SHCNE.SHCNE_MEDIAREMOVED,
-                                            USBRemovableCheck.CALNOREN_SHNOTIFY, 1,new SHChangeNotifyEntry());
+                                            USBRemovableCheck.WM_SHNOTIFY, 1,new SHChangeNotifyEntry());
             }
             catch( Exception )
             {
