@@ -478,9 +478,9 @@ else
 
                 IntPtr handle = new IntPtr();
                 byte request = 0x00;
-                ushort value = (ushort)0x0000;
-                ushort index = (ushort)0x00;
-                ushort length = (ushort)0;
+                ushort value = 0x0000;
+                ushort index = 0x00;
+                ushort length = 0;
 
                 // The handle and request are all zero and the reply is not examined. The method's
                 // result stays DCMERR_DRIVER unless an exception occurs.
@@ -1481,7 +1481,7 @@ else
                         Int64 y = (Int64)ChngType.AryCharToLong(TempData);
                         sizeY = y;
 
-                        g_paCamDevice[nDeviceNo].SetImageSize((Int64)sizeX, (Int64)sizeY);
+                        g_paCamDevice[nDeviceNo].SetImageSize(sizeX, sizeY);
                         nRtn = (Int64)ERROR.DCMERR_NOERROR;
                     }
                 }
@@ -1537,7 +1537,7 @@ else
                 {
                     // The readout time is held in microseconds; for example 2500 gives 0.0025 s. A
                     // negative cached value is reported as a driver error.
-                    sec = ((double)lReadOut) / 1000000.0; // Microseconds to seconds
+                    sec = lReadOut / Usb2Struct.USB2_MICRO_SEC; // Microseconds to seconds
                     nRtn = (Int64)ERROR.DCMERR_NOERROR;
                 }
                 else
@@ -1678,7 +1678,7 @@ else
 					if (uiLength == sizeof(short)) 
 					{
 						wReceiveData = ChngType.AryCharToShort(pbyReceiveData);
-						if(wReceiveData == (short)1)
+						if(wReceiveData == 1)
 						{
 							g_paCamDevice[nDeviceNo].SetCaptureMode(mode);
 							nRtn = (Int64)ERROR.DCMERR_NOERROR;
@@ -3581,7 +3581,7 @@ else
             }
 		    catch(Exception){return (Int64)ERROR.DCMERR_DRIVER;} 
 
-		    return (Int64)nRtn;
+		    return nRtn;
 	    }
 
 	    /////////////////////////////////////////////////////////////////////////////////////////////
@@ -4123,8 +4123,7 @@ else
                         m_nSerialNo = id;
 
                         // Packet trucking start
-                        ThreadStart hThreadZ = new ThreadStart(this.CaptureThread);
-                        g_hCapThread[nDeviceNo] = new Thread(hThreadZ);
+                        g_hCapThread[nDeviceNo] = new Thread(this.CaptureThread);
                         
                         g_paCamDevice[nDeviceNo].m_lFreq = lFreq;
                         g_paCamDevice[nDeviceNo].m_lStartTime = lTimeStart;
@@ -5492,8 +5491,7 @@ else
                 char[] ca = new char[2];
                 ca = "FW".ToCharArray();
 				GetPrivateProfileString(cDummy,ca,cDummy,szFirmModelName,dwBufferSize,szWk.ToCharArray());
-                string szDummy = new string(szFirmModelName, 0, MAX_PATH);
-                pszFirmModelName = szDummy;
+                pszFirmModelName = new string(szFirmModelName, 0, MAX_PATH);
 
             }
 		    catch(Exception){return false;} 
@@ -5592,7 +5590,7 @@ else
                         (uint)COMMAND.USB2_SET_ROM_DATA, 
                         pbyTemp2, (uint)pbyTemp2.Length, 
                         ref pbyRecieve, 
-                        (uint)sizeof(UInt16), ref uiLength)))
+                        sizeof(UInt16), ref uiLength)))
 				    {
 					    goto EXIT;
 				    }
@@ -5673,7 +5671,7 @@ else
                     }
                     else
                     {
-                        ulLength = (uint)(ulFwDataLen - ulCulDataLen);
+                        ulLength = ulFwDataLen - ulCulDataLen;
                     }
                     if (b30000)
                     {

@@ -177,9 +177,7 @@ namespace CALMELIO
 		//バッファ数取得
         public long GetBufferSize()
         {
-            // The count is truncated to uint before widening back to long, so a negative count
-            // comes back as a large positive value.
-            return (uint)(m_cImageBuffer.m_nBufferCount);
+            return m_cImageBuffer.m_nBufferCount;
         }
 
         //Header情報取得
@@ -291,7 +289,7 @@ namespace CALMELIO
                 dwDataSize = dwDataSize / 128;
                 dwRecData = 6; // ROM_Id[2bytes] Status[2bytes] Percentage[2bytes]
 
-                if (!SentCommand(0, null, (uint)0, ref lpRecBuffer, dwRecData, ref lpNumberOfBytesRead))
+                if (!SentCommand(0, null, 0, ref lpRecBuffer, dwRecData, ref lpNumberOfBytesRead))
                 {
                     return -1;
                 }

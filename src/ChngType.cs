@@ -135,18 +135,18 @@ namespace CALMELIO
         public static double AryCharToDouble(Char[] chr)
         {
             ChngType.DtoAC val = new ChngType.DtoAC();
-            val.l = (double)0.0;
+            val.l = 0.0;
             // The fields must be written in ascending order. On a little-endian machine, each
             // write overwrites the high byte of the one before, so byte k ends up as the low byte
             // of bk. chr is big-endian with one byte per Char.
-            val.b0 = (char)chr[7];
-            val.b1 = (char)chr[6];
-            val.b2 = (char)chr[5];
-            val.b3 = (char)chr[4];
-            val.b4 = (char)chr[3];
-            val.b5 = (char)chr[2];
-            val.b6 = (char)chr[1];
-            val.b7 = (char)chr[0];
+            val.b0 = chr[7];
+            val.b1 = chr[6];
+            val.b2 = chr[5];
+            val.b3 = chr[4];
+            val.b4 = chr[3];
+            val.b5 = chr[2];
+            val.b6 = chr[1];
+            val.b7 = chr[0];
             return val.l;
         }
 

@@ -157,7 +157,7 @@ namespace CALMELIO
                     // header area holds n headers of HeaderInfo.GetSize()*HEADER_INFOSIZE Chars.
                     // The time area holds lTransmit entries per buffer.
                     m_pwImageData = new Char[(n * m_nImageDataSize * DATA_SIZE)];
-                    m_pwHeadData = new Char[n * (Int64)Usb2Struct.HeaderInfo.GetSize() * HEADER_INFOSIZE];
+                    m_pwHeadData = new Char[n * Usb2Struct.HeaderInfo.GetSize() * HEADER_INFOSIZE];
                     m_plTimeData = new UInt64[n * (UInt64)lTransmit];
                 }
                 else
@@ -165,7 +165,7 @@ namespace CALMELIO
                     // Only the image area uses DEFAULT_IMAGE_DATA_SIZE. m_nImageDataSize is left
                     // unchanged.
                     m_pwImageData = new Char[(n * DEFAULT_IMAGE_DATA_SIZE * DATA_SIZE)];
-                    m_pwHeadData = new Char[n * (Int64)Usb2Struct.HeaderInfo.GetSize() * HEADER_INFOSIZE];
+                    m_pwHeadData = new Char[n * Usb2Struct.HeaderInfo.GetSize() * HEADER_INFOSIZE];
                     m_plTimeData = new UInt64[n * (UInt64)lTransmit];
                 }
             }
@@ -249,7 +249,7 @@ namespace CALMELIO
                 // The index is the number of slots per buffer times the buffer number, plus the
                 // slot. With 1000/100 = 10 slots, buffer 2 and slot 3, the index is 23. A
                 // dwDataLen of 0 throws here and the call returns false.
-                m_plTimeData[(UInt64)dwBufferNo * (UInt64)(m_nImageDataSize / dwDataLen) + no] = lTime;
+                m_plTimeData[dwBufferNo * (UInt64)(m_nImageDataSize / dwDataLen) + no] = lTime;
                 m_mutex.ReleaseMutex();
             }
             catch (Exception)

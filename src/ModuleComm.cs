@@ -121,9 +121,9 @@ namespace ModuleComm
 
     public enum GAIN_MODE
     {
-        GAIN_MODE_NORMAL = (int)Usb2Struct.Usb2GainMode.GAIN_MODE_SENSOR,
-        GAIN_MODE_HIGH = (int)Usb2Struct.Usb2GainMode.GAIN_MODE_CIRCUIT,
-        GAIN_MODE_MAX = (int)Usb2Struct.Usb2GainMode.GAIN_MODE_END
+        GAIN_MODE_NORMAL = Usb2Struct.Usb2GainMode.GAIN_MODE_SENSOR,
+        GAIN_MODE_HIGH = Usb2Struct.Usb2GainMode.GAIN_MODE_CIRCUIT,
+        GAIN_MODE_MAX = Usb2Struct.Usb2GainMode.GAIN_MODE_END
     }
 
     /// <summary>
@@ -152,9 +152,9 @@ namespace ModuleComm
     /// </summary>
     public enum ELECTRIC_GAIN
     {
-        GAIN_GAIN1 = (int)Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF1,
-        GAIN_GAIN2 = (int)Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF2,
-        GAIN_GAIN4 = (int)Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF4
+        GAIN_GAIN1 = Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF1,
+        GAIN_GAIN2 = Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF2,
+        GAIN_GAIN4 = Usb2Struct.Usb2IngassGainMode.D_SENOSORGAINMODE_PF4
     }
 
     public enum TRIGGER_MODE

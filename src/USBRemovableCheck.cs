@@ -233,7 +233,7 @@ namespace CALMELIO
                 Marshal.StructureToPtr(dbh, devBroadCastInterface, false);
 
                 // Flags 0 sends notifications as window messages to this form's handle.
-                m_deviceNotificationHandle = (IntPtr)SetupAPI.RegisterDeviceNotification(this.Handle, devBroadCastInterface, 0);
+                m_deviceNotificationHandle = SetupAPI.RegisterDeviceNotification(this.Handle, devBroadCastInterface, 0);
                 Marshal.FreeHGlobal(devBroadCastInterface);
             }
             catch( Exception )

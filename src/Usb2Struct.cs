@@ -14,7 +14,7 @@ namespace CALMELIO
         /// One million. Multiply a value in seconds by this to get microseconds, e.g. 0.005 *
         /// USB2_MICRO_SEC = 5000.
         /// </summary>
-        public const double USB2_MICRO_SEC = (double)(1.0 * 1000 * 1000);	/* for the conversion to msec unit(msec -> usec) */
+        public const double USB2_MICRO_SEC = 1.0 * 1000 * 1000;	/* for the conversion to msec unit(msec -> usec) */
 
         /******************************/
         /* device info ids */

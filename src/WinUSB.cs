@@ -27,7 +27,7 @@ namespace CALMELIO
         private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
 
         private const uint ERROR_INSUFFICIENT_BUFFER = 122;
-        private const byte USB_DEVICE_DESCRIPTOR_TYPE = (byte)1;
+        private const byte USB_DEVICE_DESCRIPTOR_TYPE = 1;
         private const byte USB_ENDPOINT_DIRECTION_MASK = 0x80;
         //
         // The message of error meaning.
